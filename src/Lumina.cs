@@ -191,12 +191,12 @@ namespace Lumina
   </ControlTemplate.Triggers>
 </ControlTemplate>", NS, Hex(ControlFill), Hex(ControlStroke), Hex(TextSecondary), Hex(Accent))); } }
 
-        public TextBlock Text(string text, double size, Color color, bool strong)
+        public TextBlock Text(string text, double size, Color color, bool strong = false)
         {
             return new TextBlock { Text = text, FontFamily = Font, FontSize = size, FontWeight = strong ? FontWeights.SemiBold : FontWeights.Normal,
                                    Foreground = B(color), VerticalAlignment = VerticalAlignment.Center };
         }
-        public Button Button(object content, string kind, string automationName)
+        public Button Button(object content, string kind, string automationName = null)
         {
             Button b = new Button { Content = content, FontFamily = Font, FontSize = Body,
                                     Foreground = B(kind == "accent" || kind == "selected" ? OnAccent : TextPrimary),
@@ -206,7 +206,7 @@ namespace Lumina
             if (!string.IsNullOrEmpty(automationName)) AutomationProperties.SetName(b, automationName);
             return b;
         }
-        public Path Icon(string geometry, double size, Color color, bool stroke)
+        public Path Icon(string geometry, double size, Color color, bool stroke = false)
         {
             Path p = new Path { Data = Geometry.Parse(geometry), Width = size, Height = size, Stretch = Stretch.Uniform,
                                 VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center,
@@ -342,7 +342,7 @@ namespace Lumina
             return 1;
         }
 
-        protected void PlaceOn(Forms.Screen screen, bool centre, double marginDip)
+        protected void PlaceOn(Forms.Screen screen, bool centre, double marginDip = 12)
         {
             if (Hwnd == IntPtr.Zero || screen == null) return;
             System.Drawing.Rectangle wa = screen.WorkingArea, bounds = screen.Bounds;
@@ -359,7 +359,7 @@ namespace Lumina
             }
         }
 
-        protected static void Animate(UIElement el, DependencyProperty p, double from, double to, int ms, EventHandler done)
+        protected static void Animate(UIElement el, DependencyProperty p, double from, double to, int ms, EventHandler done = null)
         {
             DoubleAnimation a = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(ms))
             { EasingFunction = new CubicEase { EasingMode = to > from ? EasingMode.EaseOut : EasingMode.EaseIn } };
