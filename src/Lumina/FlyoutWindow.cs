@@ -382,7 +382,7 @@ namespace Lumina
         public void Sync()
         {
             var fresh = HdrDisplayService.GetActiveHdrDisplays();
-            bool structureChanged = fresh.Count != displays.Count || cards.Count != fresh.Count;
+            bool structureChanged = fresh.Count != displays.Count || cards.Count != fresh.Count || mainPage.Children.Count == 0;
             if (!structureChanged)
             {
                 for (int i = 0; i < fresh.Count; i++)
@@ -633,7 +633,7 @@ namespace Lumina
 
             var buy = t.Button("Buy Lumina Pro", "accent");
             buy.Margin = new Thickness(0, 8, 0, 0);
-            buy.Click += (s, e) => OpenUrl("https://store.example/checkout/buy/PRODUCT_ID");
+            buy.Click += (s, e) => OpenUrl(LicenseManager.CHECKOUT_URL);
             licensePage.Children.Add(buy);
 
             var row = new Grid { Margin = new Thickness(0, 12, 0, 0) };
